@@ -20,6 +20,7 @@ namespace RecordImporter
         private int _importProgressPercentage;
         private List<int> _uniqueFieldIDs;
         private FieldValueCollection _defValues;
+        private VNProject _projectAssets;
 
         public ImportRule ImpRuleDefinition { get; set; }
 
@@ -163,9 +164,9 @@ namespace RecordImporter
                             {
                                 // A maxCompPerFile of 0 means no limit. recCounter only grows on
                                 // successful updates and is checked before incrementing, so up to
-                                // maxCompPerFile+1 assets are updated per file. Skipped records
+                                // maxCompPerFile assets are updated per file. Skipped records
                                 // still advance the cursor.
-                                if (recCounter <= maxCompPerFile || maxCompPerFile == 0)
+                                if (recCounter < maxCompPerFile || maxCompPerFile == 0)
                                 {
                                     var fieldsToSave = projectAssets.FieldValuesToSave();
 
@@ -592,6 +593,8 @@ namespace RecordImporter
                     if (!mappedField.Disabled)
                     {
                         var fieldToMap = _projectAssets.Fields.GetField(mappedField.FieldID);
+                        if (fieldToMap != null)
+                            assetToImport.AdditionalData.Add(fieldToMap, ConvertPropertyToValue(mappedField, assetSrc));
                     }
                 }
                 MqUtilsNET.MqEventLog.LogInformation("Loaded asset with external id: " + assetToImport.ExternalID
@@ -653,10 +656,10 @@ namespace RecordImporter
                     foreach (T item in devices)
                     {
                         // TotalProcessed is compared before it is incremented, so with a limit of
-                        // N the loop processes items while the count is 0..N, which is N+1 items
+                        // N the loop processes items while the count is 0..N-1, which is N items
                         // across all pages. Items rejected by ValidateAdd still count toward the
                         // limit.
-                        if (importProgress.TotalProcessed <= importRule.MaxToProcess || importRule.MaxToProcess == 0)
+                        if (importProgress.TotalProcessed < importRule.MaxToProcess || importRule.MaxToProcess == 0)
                         {
                             if (converter.ValidateAdd(item))
                             {
@@ -697,8 +700,8 @@ namespace RecordImporter
             saveFlds.Add(ConfigurationItem.DtsFields.Total_Synchronized2, importRule.TotalSynchronized);
             saveFlds.Add(ConfigurationItem.DtsFields.Total_Added2, importRule.TotalAdded);
             saveFlds.Add(ConfigurationItem.DtsFields.Total_Errors2, importRule.TotalErrors);
-            // A MaxToProcess of 0 means no limit. The check uses >= here, while ImportPage uses
-            // <=, so a page can process one item beyond the limit before this stops further pages.
+            // A MaxToProcess of 0 means no limit. Once the limit is reached, no further pages are
+            // imported.
             if (importProgress.TotalProcessed >= importRule.MaxToProcess && importRule.MaxToProcess > 0)
             {
                 importContinue = false;

@@ -70,6 +70,7 @@ namespace RecordImporter
                             // The file is read again after the mapping pass, so each rule's file
                             // is parsed twice.
                             col.ImportFile = GetSrcData(rule.ImportFile, true);
+                            instance.ConvertAll(col.ImportFile, _session, rule);
 
                             if (!col.ImportInMemory())
                             {

@@ -21,6 +21,7 @@ namespace RecordImporter
         MqCensusSessionCore _session;
         DirectoryService _directoryService;
         ImportRule _importRule;
+        VNProject _assetProject;
 
         public GoogleAssetImporter(DirectoryService directoryService, MqCensusSessionCore session, ImportRule importRule)
         {
@@ -254,7 +255,7 @@ namespace RecordImporter
             ExtDataConversionParams extParams = new ExtDataConversionParams()
             {
                 AdditionalFields = new string[] { Asset.DtsFields.Manufacturer.Name, Asset.DtsFields.IntegrationSource.Name },
-                OutputFolderPath = System.IO.Path.Combine(VIZORInstallationPaths.ExternalImportsFolder(), IMPORT_FOLDER_CHROMEBOOKS),
+                OutputFolderPath = System.IO.Path.Combine(BRAVOVIOInstallationPaths.ExternalImportsFolder(), IMPORT_FOLDER_CHROMEBOOKS),
                 OutputFileName = GetExportFileName(runningTotal + 1, runningTotal + chromeDevicesPage.Chromeosdevices.Count)
 
             };

@@ -68,10 +68,10 @@ namespace RecordImporter
                         recordNo = recordNo + 1;
                     }
 
-                    // Because recordNo starts at 1 and is advanced after each added row, the loop
-                    // stops one row short of the limit. With a limit of 5, four rows are added. A
+                    // recordNo starts at 1 and is advanced after each added row, so it passes the
+                    // limit once that many rows are added. With a limit of 5, five rows are added. A
                     // limit of zero or less means no limit.
-                    if (recordNo >= maxItemstoConv && maxItemstoConv > 0)
+                    if (recordNo > maxItemstoConv && maxItemstoConv > 0)
                     {
                         MqEventLog.LogInformation("Exiting the import because there's a limit of " + maxItemstoConv,
                             MqEventLog.EventLogLevel.Minimum);

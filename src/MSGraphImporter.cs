@@ -51,6 +51,8 @@ namespace RecordImporter
         /// </summary>
         private ImportRule _mIntegr;
 
+        private VNProject _assetProject;
+
         //AZURE CLIENT SECRET CREDENTIAL
         Azure.Identity.ClientSecretCredential _csc = null;
 
@@ -363,14 +365,14 @@ namespace RecordImporter
                 //Get list of Azure devices
                 Task<IDeviceManagementManagedDevicesCollectionPage> getIntuneTask = graphSvcClient.DeviceManagement.ManagedDevices.Request().GetAsync();
                 waitForTask(getIntuneTask);
-                if (!getIntuneTask.IsCompleted && getIntuneTask != null)
+                if (getIntuneTask != null && getIntuneTask.IsCompleted)
                 {
                     var resultOfTask = getIntuneTask.Result;
                     MqEventLog.LogInformation("Intune devices #:" + resultOfTask.Count, MqEventLog.EventLogLevel.Minimal);
                     IDeviceManagementManagedDevicesCollectionPage devicesPage = resultOfTask;
                     if (devicesPage != null)
                     {
-                        IExternalEntityConverter<Microsoft.Graph.ManagedDevice, AssetBase> tmpConv = null;
+                        IExternalEntityConverter<Microsoft.Graph.ManagedDevice, AssetBase> tmpConv = azureconverter;
                         if (BeforeImport(tmpConv, importRule))
                         {
                             while (devicesPage != null && devicesPage.CurrentPage != null)
@@ -435,14 +437,22 @@ namespace RecordImporter
             return bRetVal;
         }
 
-        private bool AfterPageImport<T>(T devicesPage, ref T devicesPage2, ProgressOfItemsProcessed importProgress, ImportRule importRule)
+        private bool AfterPageImport(IDeviceManagementManagedDevicesCollectionPage devicesPage, ref IDeviceManagementManagedDevicesCollectionPage devicesPage2, ProgressOfItemsProcessed importProgress, ImportRule importRule)
         {
             bool bRetVal = false;
 
             // Update processed progress
             FieldValueCollection fVals = importRule.DtsRecord.FieldValuesToSave();
             fVals.Add(ConfigurationItem.DtsFields.Total_Processed, importProgress.TotalProcessed);
-            bRetVal = AfterPageImport(devicesPage, ref devicesPage, importProgress, importRule);
+            if (devicesPage.NextPageRequest != null)
+            {
+                bRetVal = true;
+                Task<IDeviceManagementManagedDevicesCollectionPage> nextPage = devicesPage.NextPageRequest.GetAsync();
+                if (nextPage.Wait(10000))
+                {
+                    devicesPage2 = nextPage.Result;
+                }
+            }
             importRule.DtsRecord.Update(fVals, true);
             // Check if large importProgress.TotalProcessed
             if (importProgress.TotalProcessed >= importRule.MaxToProcess && importRule.MaxToProcess > 0)
