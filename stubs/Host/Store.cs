@@ -81,6 +81,7 @@ namespace MqCenCore
         {
             ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
             NullValueHandling = NullValueHandling.Ignore,
+            Converters = { new Newtonsoft.Json.Converters.StringEnumConverter() },
             Formatting = Formatting.Indented
         };
 
