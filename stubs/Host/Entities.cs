@@ -428,13 +428,12 @@ namespace MqCenCore
 
     public class UserGroup
     {
-        public int ID { get; private set; }
         public string Name { get; private set; }
 
         public static class BuiltinGroups
         {
-            public static readonly UserGroup Students = new UserGroup { ID = 1, Name = "Students" };
-            public static readonly UserGroup Teachers = new UserGroup { ID = 2, Name = "Teachers" };
+            public static readonly UserGroup Students = new UserGroup { Name = "Students" };
+            public static readonly UserGroup Teachers = new UserGroup { Name = "Teachers" };
         }
     }
 

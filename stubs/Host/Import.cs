@@ -388,10 +388,7 @@ namespace MqCenCore
     {
         public VNLogonInfoFile(string fileName)
         {
-            FileName = fileName;
         }
-
-        public string FileName { get; }
 
         public static string GetServiceLogonInfoFile()
         {

@@ -204,8 +204,6 @@ namespace MqCenCore
 
     public class VNQuery
     {
-        public int ID { get; internal set; }
-        public string Name { get; internal set; }
         public ConditionExpressionCollection ConditionExpressions { get; } = new ConditionExpressionCollection();
     }
 
@@ -223,7 +221,7 @@ namespace MqCenCore
             QueryData data = _project.Data.Queries.FirstOrDefault(q => q.ID == id);
             if (data == null)
                 return null;
-            VNQuery query = new VNQuery { ID = data.ID, Name = data.Name };
+            VNQuery query = new VNQuery();
             query.ConditionExpressions.AddRange(data.Conditions);
             return query;
         }

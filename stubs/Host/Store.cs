@@ -215,7 +215,6 @@ namespace MqCenCore
 
         public MqCensusSessionCore Session { get; }
         public int ID { get { return Data.ID; } }
-        public string Name { get { return Data.Name; } }
         public FieldCollection Fields { get; }
         public DtsRecordCollection Records { get; }
         public VNQueryCollection Queries { get; }
