@@ -16,11 +16,12 @@ namespace RecordImporter
         /// <summary>
         /// Replaces the location, asset type and allocated person values in each row, in place,
         /// with record IDs so the saved records reference existing entries. Does nothing when
-        /// records is null. Any exception is logged and swallowed, so rows already converted stay
-        /// converted and the rest keep their raw text.
+        /// records is null. Any exception is logged and false is returned, so rows already converted
+        /// stay converted and the rest keep their raw text.
         /// </summary>
-        public void ConvertAll(DataTable records, VNProject project, ImportRule rule)
+        public bool ConvertAll(DataTable records, VNProject project, ImportRule rule)
         {
+            bool converted = false;
             try
             {
                 Field locField = project.Fields.GetField(Asset.DtsFields.Location);
@@ -119,12 +120,14 @@ namespace RecordImporter
                         }
                     }
                 }
+                converted = true;
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
             }
 
+            return converted;
         }
     }
 }

@@ -70,9 +70,8 @@ namespace RecordImporter
                             // The file is read again after the mapping pass, so each rule's file
                             // is parsed twice.
                             col.ImportFile = GetSrcData(rule.ImportFile, true);
-                            instance.ConvertAll(col.ImportFile, _session, rule);
 
-                            if (!col.ImportInMemory())
+                            if (!instance.ConvertAll(col.ImportFile, _session, rule) || !col.ImportInMemory())
                             {
                                 MqEventLog.LogError("Something wrong with import");
                             }
@@ -136,8 +135,7 @@ namespace RecordImporter
                             col.ImportFile = GetSrcData(rule.ImportFile, true);
                             // IDs must replace the raw values before ImportInMemory reads
                             // col.ImportFile, because the conversion edits that table in place.
-                            instance.ConvertAll(col.ImportFile, tgtProject, rule);
-                            if (!col.ImportInMemory())
+                            if (!instance.ConvertAll(col.ImportFile, tgtProject, rule) || !col.ImportInMemory())
                             {
                                 MqEventLog.LogError("Something wrong with import");
                             }
@@ -162,7 +160,7 @@ namespace RecordImporter
 
         /// <summary>
         /// Returns null for non-file sources, for unknown extensions and on read errors. The
-        /// extension check is case-sensitive, so ".XLSX" returns null.
+        /// extension check ignores case, so ".XLSX" is read as ".xlsx".
         /// </summary>
         private DataTable GetSrcData(VNAttachment file, bool trimValues)
         {
@@ -173,15 +171,15 @@ namespace RecordImporter
                 // EndsWith(".xls") does not match ".xlsx".
                 if (file.Source == AttachmentSource.tFile)
                 {
-                    if (file.Name.EndsWith(EXT_XLSX))
+                    if (file.Name.EndsWith(EXT_XLSX, StringComparison.OrdinalIgnoreCase))
                     {
                         results = GetSrcData_xlsx(file);
                     }
-                    else if (file.Name.EndsWith(EXT_XLS))
+                    else if (file.Name.EndsWith(EXT_XLS, StringComparison.OrdinalIgnoreCase))
                     {
                         results = GetSrcData_xls(file);
                     }
-                    else if (file.Name.EndsWith(EXT_CSV))
+                    else if (file.Name.EndsWith(EXT_CSV, StringComparison.OrdinalIgnoreCase))
                     {
                         results = GetSrcData_csv(file);
                     }
@@ -207,9 +205,9 @@ namespace RecordImporter
             DataTable tbl = null;
             try
             {
-                var stream = File.Open(file.Path(ConfigurationItem.DtsFields.ImportFiles.GID), FileMode.Open, FileAccess.Read);
+                using var stream = File.Open(file.Path(ConfigurationItem.DtsFields.ImportFiles.GID), FileMode.Open, FileAccess.Read);
                 //2. Reading Excel file
-                IExcelDataReader excelReader = ExcelReaderFactory.CreateReader(stream);
+                using IExcelDataReader excelReader = ExcelReaderFactory.CreateReader(stream);
 
                 //3. DataSet - The result of each spreadsheet will be created in the result.Tables
                 var result = excelReader.AsDataSet(new ExcelDataSetConfiguration()
@@ -249,7 +247,7 @@ namespace RecordImporter
             {
                 // The Jet provider needs a 32-bit process. HDR=Yes uses the first row as headers,
                 // and IMEX=0 leaves mixed-type columns in their detected type.
-                OleDbConnection conn = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + file.Path(ConfigurationItem.DtsFields.ImportFiles.GID) + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\"");
+                using OleDbConnection conn = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + file.Path(ConfigurationItem.DtsFields.ImportFiles.GID) + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\"");
                 conn.Open();
                 string strTableName = "Sheet1$";
                 DataTable dbSchema = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
@@ -259,7 +257,7 @@ namespace RecordImporter
                     // Otherwise the first schema entry is read.
                     strTableName = dbSchema.Rows[0]["TABLE_NAME"].ToString();
                 }
-                OleDbDataAdapter da = new OleDbDataAdapter(new OleDbCommand("SELECT * FROM [" + strTableName + "]", conn));
+                using OleDbDataAdapter da = new OleDbDataAdapter(new OleDbCommand("SELECT * FROM [" + strTableName + "]", conn));
                 tbl = new DataTable();
                 // The table is given the current culture so comparisons and parsing follow the
                 // machine's locale.

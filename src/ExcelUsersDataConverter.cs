@@ -9,8 +9,9 @@ namespace RecordImporter
 {
     class ExcelUsersDataConverter : ExcelDataConverter
     {
-        public void ConvertAll(DataTable records, MqCensusSessionCore session, ImportRule rule)
+        public bool ConvertAll(DataTable records, MqCensusSessionCore session, ImportRule rule)
         {
+            bool converted = false;
             try
             {
                 UserDataConverter userDataConverter = new UserDataConverter(session);
@@ -82,11 +83,13 @@ namespace RecordImporter
                     }
 
                 }
+                converted = true;
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
             }
+            return converted;
         }
         private void ConvertRecordField_Organization(DataRow record, MappedField mappedField, ImportRule rule, MqCensusSessionCore session)
         {

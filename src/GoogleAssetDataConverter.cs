@@ -62,7 +62,7 @@ namespace RecordImporter
         /// </summary>
         public bool ValidateAdd(ChromeOsDevice device)
         {
-            if (!string.IsNullOrEmpty(_lastImportedItem) && device.SerialNumber.CompareTo(_lastImportedItem) <= 0)
+            if (!string.IsNullOrEmpty(_lastImportedItem) && string.CompareOrdinal(device.SerialNumber, _lastImportedItem) <= 0)
             {
                 return false;
             }

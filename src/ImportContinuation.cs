@@ -89,7 +89,7 @@ namespace RecordImporter
         {
             bool alreadyDone = false;
             if (string.IsNullOrEmpty(LastImportedItemInDB) == false
-                && lastItemInPage.CompareTo(LastImportedItemInDB) <= 0)
+                && string.CompareOrdinal(lastItemInPage, LastImportedItemInDB) <= 0)
             {
                 alreadyDone = true;
                 this._importRule.Logger.LogInformation(

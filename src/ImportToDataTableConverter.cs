@@ -116,10 +116,10 @@ namespace RecordImporter
                     converted = CustomConverter.ConvertSourceValueToDataRowColumn<T>(row, prop, sourceObj);
                 if (converted == false)
                 {
-                    // When nested conversion is on, every non-string property, including int and
-                    // DateTime, is walked into, and column names are joined with dots, such as
-                    // "Address.City".
-                    if (prop.PropertyType != typeof(string) && this.ConvertPropertiesInLowerLevels == true)
+                    // When nested conversion is on, every property that is neither a string nor a
+                    // value type such as int or DateTime is walked into, and column names are
+                    // joined with dots, such as "Address.City".
+                    if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && this.ConvertPropertiesInLowerLevels == true)
                     { // has sub classes
                         PropertyInfo[] subClasses = prop.PropertyType.GetProperties();
 
@@ -218,7 +218,7 @@ namespace RecordImporter
                 foreach (PropertyInfo prop in props)
                 {
                     MqEventLog.LogInformation("Processing property: " + prop.Name + ", Type: " + prop.PropertyType.ToString());
-                    if (prop.PropertyType != typeof(string) && this.ConvertPropertiesInLowerLevels == true)
+                    if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && this.ConvertPropertiesInLowerLevels == true)
                     { // has sub classes
                         PropertyInfo[] subClasses = prop.PropertyType.GetProperties();
 

@@ -142,7 +142,7 @@ namespace RecordImporter
         }
         public void sync()
         {
-            ScheduledTask integrationSchedule = _mIntegr.GetScheduledTask();
+            ScheduledTask integrationSchedule = _mIntegr?.GetScheduledTask();
             if (integrationSchedule != null && integrationSchedule.IsTimeToRun())
             {
                 BRAVOVIOWebAPIClient client = new BRAVOVIOWebAPIClient(_session, "");
@@ -173,6 +173,7 @@ namespace RecordImporter
                 {
                     MqEventLog.LogInformation("SyncAll: there are no import rules to execute", MqEventLog.EventLogLevel.Verbose);
                 }
+                status = true;
             }
             catch (Exception e)
             {
@@ -421,10 +422,10 @@ namespace RecordImporter
             bool bRetVal = false;
             if (devicesPage.NextPageRequest != null)
             {
-                bRetVal = true;
                 Task<IGraphServiceDevicesCollectionPage> devicesPage3 = devicesPage.NextPageRequest.GetAsync();
                 if (devicesPage3.Wait(10000))
                 {
+                    bRetVal = true;
                     devicesPage2 = devicesPage3.Result;
                 }
 
@@ -446,10 +447,10 @@ namespace RecordImporter
             fVals.Add(ConfigurationItem.DtsFields.Total_Processed, importProgress.TotalProcessed);
             if (devicesPage.NextPageRequest != null)
             {
-                bRetVal = true;
                 Task<IDeviceManagementManagedDevicesCollectionPage> nextPage = devicesPage.NextPageRequest.GetAsync();
                 if (nextPage.Wait(10000))
                 {
+                    bRetVal = true;
                     devicesPage2 = nextPage.Result;
                 }
             }

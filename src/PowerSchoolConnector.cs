@@ -96,18 +96,18 @@ namespace RecordImporter
         string authToken = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{strClientID}:{strClientSecret}"));
         var baseAddress = new Uri(strURL);
 
-        var httpClient = new HttpClient { BaseAddress = baseAddress };
+        using var httpClient = new HttpClient { BaseAddress = baseAddress };
         // Client credentials go in a Basic header as base64 of "id:secret". For example, id "a"
         // and secret "b" give "YTpi".
         httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", $"Basic {authToken}");
         // This path is relative to BaseAddress. If ServiceURL has a path without a trailing slash,
         // the last segment of that path is replaced when the two are combined.
-        var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
+        using var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
         string data = "grant_type=client_credentials";
 
         httpRequestMessage.Content = new StringContent(data, Encoding.UTF8, "application/x-www-form-urlencoded");
 
-        var response = await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false);
+        using var response = await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false);
         if (response.IsSuccessStatusCode)
         {
           strResponse = await response.Content.ReadAsStringAsync();

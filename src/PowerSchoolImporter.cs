@@ -49,7 +49,7 @@ namespace RecordImporter
 		/// </summary>
 		public async Task TestPowerSchoolExtensions()
 		{
-			HttpClient client = GetHttpClient();
+			using HttpClient client = GetHttpClient();
 
 			_importRule.ImpRuleDefinition.InitializeImport();
 
@@ -139,7 +139,7 @@ namespace RecordImporter
 		{
 			string logResults = "";
 			int districtCount = 0;
-			HttpClient client = GetHttpClient();
+			using HttpClient client = GetHttpClient();
 
 			string strQuery = "ws/v1/district?";
 			MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery);
@@ -268,7 +268,7 @@ namespace RecordImporter
 			{
 				MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.Import: Getting schools, students and staff");
 
-				HttpClient client = GetHttpClient();
+				using HttpClient client = GetHttpClient();
 
 				_importRule.ImpRuleDefinition.InitializeImport();
 
@@ -412,11 +412,13 @@ namespace RecordImporter
 						string country = DefaultCountry();
 						VNLocation countryLocation = new VNLocation(_session, 0) { ShortName = country, Level = VNLocation.LevelEnum.nCountry, Status = Role.Status.nActive };
 						countryLocation.SetParentID(0);
-						int newCountryID = countryLocation.Add();
+						VNLocation existingCountry = _session.Locations.FindMatchOrCreateInLevel(country, null, fld, false);
+						int newCountryID = existingCountry != null ? existingCountry.ID : countryLocation.Add();
 
-						VNLocation stateLocation = new VNLocation(_session, 0) { ShortName = school.addresses.physical.city, Level = VNLocation.LevelEnum.nStateProvince, Country = country, Status = Role.Status.nActive };
+						VNLocation stateLocation = new VNLocation(_session, 0) { ShortName = school.addresses.physical.state_province, Level = VNLocation.LevelEnum.nStateProvince, Country = country, Status = Role.Status.nActive };
 						stateLocation.SetParentID(newCountryID);
-						int newStateID = stateLocation.Add();
+						VNLocation existingState = _session.Locations.FindMatchOrCreateInLevel(stateLocation.ShortName, _session.Locations.Get(newCountryID), fld, false);
+						int newStateID = existingState != null ? existingState.ID : stateLocation.Add();
 
 						VNLocation cityLocation = new VNLocation(_session, 0) { ShortName = school.name, Level = VNLocation.LevelEnum.nCity, Country = country, City = school.addresses.physical.city, Status = Role.Status.nActive };
 						cityLocation.SetParentID(newStateID);
@@ -455,7 +457,7 @@ namespace RecordImporter
 				// school or staff batch does not carry over.
 				_importRule.Reset();
 
-				HttpClient client = GetHttpClient();
+				using HttpClient client = GetHttpClient();
 
 				int studentCount = 0;
 				int intCurrentPage = 0;
@@ -533,7 +535,7 @@ namespace RecordImporter
 				MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff: Getting Staff");
 				_importRule.Reset();
 
-				HttpClient client = GetHttpClient();
+				using HttpClient client = GetHttpClient();
 
 				int staffCount = 0;
 				int intCurrentPage = 0;
@@ -582,7 +584,7 @@ namespace RecordImporter
 								// instead.
 								if (schoolLocation != null)
 									_importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Location, GetSchoolFullName(schoolLocation));
-								_importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.nStaff).ToString());
+								_importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)(school == null ? UserAccount.CategoryEnum.nStaff : UserAccount.CategoryEnum.nProfessionalFaculties)).ToString());
 
 								// convert the values
 								PowerSchoolDataConverter powerSchoolConverter = new PowerSchoolDataConverter();
@@ -733,7 +735,7 @@ namespace RecordImporter
 		{
 			try
 			{
-				HttpClient client = GetHttpClient();
+				using HttpClient client = GetHttpClient();
 
 				string strQuery = "ws/v1/student/" + studentID + "?extensions=" + extensions;
 				MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.GetStudentExtensions strQuery=" + strQuery);

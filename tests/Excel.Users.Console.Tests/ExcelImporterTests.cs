@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -65,6 +66,17 @@ namespace RecordImporter.Tests
             using (TestStore store = new TestStore())
             {
                 store.SetValue(ACTIONS, 1, "ImportFiles", fileName);
+                Assert.Contains("Something wrong with import", store.Run("users"));
+                Assert.Single(store.Records(USERS));
+            }
+        }
+
+        [Fact]
+        public void ConversionFails_ImportsNothingAndLogsTheFailure()
+        {
+            using (TestStore store = new TestStore())
+            {
+                File.WriteAllText(Path.Combine(store.Dir, "Attachments", "1", "users.csv"), "Name,Organization\ncwhite,Hill School\n");
                 Assert.Contains("Something wrong with import", store.Run("users"));
                 Assert.Single(store.Records(USERS));
             }

@@ -47,23 +47,25 @@ namespace RecordImporter.Tests
             }
         }
 
-        [Fact]
-        public void ResumePoint_SkipsTheDonePagesAndIsClearedAtTheEnd()
+        [Theory]
+        [InlineData("SN", "SN")]
+        [InlineData("SNB", "SNa")]
+        public void ResumePoint_SkipsTheDonePagesAndIsClearedAtTheEnd(string donePage, string nextPage)
         {
             using (TestStore store = new TestStore())
             {
                 JObject directory = new JObject(new JProperty("devices", new JArray(Enumerable.Range(0, 150).Select(i =>
-                    new JObject(new JProperty("deviceId", "d" + (2000 + i)), new JProperty("serialNumber", "SN" + (2000 + i)))))));
+                    new JObject(new JProperty("deviceId", "d" + (2000 + i)), new JProperty("serialNumber", (i < 100 ? donePage : nextPage) + (2000 + i)))))));
                 File.WriteAllText(Path.Combine(store.Dir, "google_directory.json"), directory.ToString());
                 ImportRule rule = ImportRuleCollection.Load(ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.Google, store.Open())[0];
                 FieldValueCollection resumePoint = rule.DtsRecord.FieldValuesToSave();
-                resumePoint.Add(ConfigurationItem.DtsFields.LastImportedItem, "SN2099");
+                resumePoint.Add(ConfigurationItem.DtsFields.LastImportedItem, donePage + "2099");
                 rule.DtsRecord.Update(resumePoint);
                 string log = store.Run("chromebooks");
-                Assert.Contains("Skipping the current page of the import until reaching item: SN2099", log);
-                Assert.Null(store.Find(ASSETS, "SerialNumber", "SN2099"));
-                Assert.NotNull(store.Find(ASSETS, "SerialNumber", "SN2100"));
-                Assert.NotNull(store.Find(ASSETS, "SerialNumber", "SN2149"));
+                Assert.Contains("Skipping the current page of the import until reaching item: " + donePage + "2099", log);
+                Assert.Null(store.Find(ASSETS, "SerialNumber", donePage + "2099"));
+                Assert.NotNull(store.Find(ASSETS, "SerialNumber", nextPage + "2100"));
+                Assert.NotNull(store.Find(ASSETS, "SerialNumber", nextPage + "2149"));
                 Assert.Equal("", (string)store.Find(ACTIONS, "Name", "Google ChromeOS")["LastImportedItem"]);
             }
         }

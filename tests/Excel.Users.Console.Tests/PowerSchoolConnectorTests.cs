@@ -53,10 +53,25 @@ namespace RecordImporter.Tests
                 Assert.Null(store.Find(USERS, "Name", "S1003"));
                 JObject teacher = store.Find(USERS, "Name", "T9201");
                 Assert.Equal("Teachers", (string)teacher["UserGroups"]);
-                Assert.Equal("USA/Shelbyville/Roosevelt Elementary", (string)teacher["Location"]);
+                Assert.Equal("USA/IL/Roosevelt Elementary", (string)teacher["Location"]);
+                Assert.Single(store.Json["Locations"], l => (string)l["ShortName"] == "USA");
                 Assert.NotNull(store.Find(USERS, "Name", "D9001"));
                 Assert.Contains(store.Json["Organizations"], o => (string)o["Name"] == "Springfield District");
                 Assert.NotNull(store.Find(ACTIONS, "Name", "PowerSchool")["LastRun"]);
+            }
+        }
+
+        [Fact]
+        public void NewSchoolsInOneState_ShareItsLocation()
+        {
+            using (PowerSchoolStore ps = new PowerSchoolStore())
+            {
+                string data = Path.Combine(ps.Store.Dir, "powerschool.json");
+                File.WriteAllText(data, File.ReadAllText(data).Replace("Lincoln High", "Lincoln Middle"));
+                ps.Store.Run("powerschool");
+                JToken state = ps.Store.Json["Locations"].Single(l => (string)l["ShortName"] == "IL");
+                Assert.Equal(10, (int)state["ParentID"]);
+                Assert.Equal(2, ps.Store.Json["Locations"].Count(l => (int)l["ParentID"] == (int)state["ID"]));
             }
         }
 
@@ -117,6 +132,22 @@ namespace RecordImporter.Tests
                 string[] items = { "a", "b", "c", "d", "e" };
                 var table = new ImportToDataTableConverter(null).Convert(items.Select(i => new { Name = i }).ToList(), rule);
                 Assert.Equal(new[] { "a", "b", "c" }, table.Rows.Cast<System.Data.DataRow>().Select(r => (string)r["Name"]));
+            }
+        }
+
+        [Fact]
+        public void NestedConversion_KeepsIntAndDateValues()
+        {
+            using (TestStore store = new TestStore())
+            {
+                ImportRule rule = ImportRuleCollection.Load(ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool, store.Open())[0];
+                DateTime entry = new DateTime(2023, 8, 21);
+                var students = new[] { new { name = new { first_name = "Emma" }, grade_level = 10, entry_date = entry } }.ToList();
+                var table = new ImportToDataTableConverter(null) { ConvertPropertiesInLowerLevels = true }.Convert(students, rule);
+                System.Data.DataRow row = table.Rows[0];
+                Assert.Equal("Emma", row["name.first_name"]);
+                Assert.Equal("10", row["grade_level"]);
+                Assert.Equal(entry.ToShortDateString(), row["entry_date"]);
             }
         }
     }
