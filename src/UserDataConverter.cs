@@ -187,10 +187,9 @@ namespace RecordImporter
                             if (val != "")
                             {
                                 string choiceValue = field.ChoiceValues.FirstNameFromAlias(val, out var rcode);
-                                // Only result codes other than 0 and -5555 replace the value with
-                                // the matched choice name; with either of those two codes the
-                                // incoming text is kept as is.
-                                if (rcode != 0 && rcode != -5555)
+                                // Result code 0 means a choice matched: its name replaces the
+                                // value; otherwise the incoming text is kept as is.
+                                if (rcode == 0)
                                 {
                                     val = choiceValue;
                                 }

@@ -106,15 +106,15 @@ namespace VNDBUtils
         }
 
         /// <summary>
-        /// Finds the first choice whose ID, name or alias is the value. Returns its name, with its
-        /// ID as the result code; 0 when none matches.
+        /// Finds the first choice whose ID, name or alias is the value. Returns its name, with
+        /// result code 0; -5555 when none matches.
         /// </summary>
         public string FirstNameFromAlias(string value, out int rcode)
         {
             ChoiceData match = _choices.FirstOrDefault(c => c.ID.ToString() == value
                 || string.Equals(c.Name, value, StringComparison.OrdinalIgnoreCase)
                 || c.Aliases.Any(a => string.Equals(a, value, StringComparison.OrdinalIgnoreCase)));
-            rcode = match == null ? 0 : match.ID;
+            rcode = match == null ? -5555 : 0;
             return match == null ? value : match.Name;
         }
     }

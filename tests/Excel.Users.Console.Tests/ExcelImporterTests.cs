@@ -19,6 +19,7 @@ namespace RecordImporter.Tests
                 Assert.Equal("Anna", (string)anna["FirstName"]);
                 Assert.Equal("13", (string)anna["Location"]);
                 Assert.Equal("Contoso Schools", (string)anna["Organization"]);
+                Assert.Equal("Teacher", (string)anna["JobTitle"]);
                 JObject brian = store.Find(USERS, "Name", "bjones");
                 Assert.Equal("12", (string)brian["Location"]);
                 Assert.Equal("Robotics", (string)brian["Department"]);
