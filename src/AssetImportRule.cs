@@ -160,64 +160,70 @@ namespace RecordImporter
                             var existingFieldMaps = session.DataStore(VNDBUtils.VNDataStore.DataStoreType.Main).ExecuteQuery_GetRows(sqlStatement);
                             profiler.Start("Processing computers to import from file " + filePath);
 
-                            while (!xmlRecordSet.EOF)//loop records.
+                            try
                             {
-                                // A maxCompPerFile of 0 means no limit. recCounter only grows on
-                                // successful updates and is checked before incrementing, so up to
-                                // maxCompPerFile assets are updated per file. Skipped records
-                                // still advance the cursor.
-                                if (recCounter < maxCompPerFile || maxCompPerFile == 0)
+                                while (!xmlRecordSet.EOF)//loop records.
                                 {
-                                    var fieldsToSave = projectAssets.FieldValuesToSave();
-
-                                    ////loop all the fields in the recordset and put them in the resultset in the same order.
-                                    foreach (VNDBUtils.VNDataRow fieldMapping in existingFieldMaps)
+                                    // A maxCompPerFile of 0 means no limit. recCounter only grows on
+                                    // successful updates and is checked before incrementing, so up to
+                                    // maxCompPerFile assets are updated per file. Skipped records
+                                    // still advance the cursor.
+                                    if (recCounter < maxCompPerFile || maxCompPerFile == 0)
                                     {
-                                        var tblExternalFieldName = fieldMapping.Get("tExternalFieldName");
-                                        var tblInternalFieldName = fieldMapping.Get("tInternalFieldName");
-                                        var tInternalTableName = fieldMapping.Get("tInternalTableName");
-                                        var nInternalDSID = fieldMapping.GetL("nInternalDSID");
-                                        var intFld = projectAssets.Fields.GetFirstField(tblInternalFieldName, tInternalTableName, nInternalDSID);
-                                        // Internal fields whose caption contains "Marca" are never
-                                        // filled from the file. External columns the recordset
-                                        // does not have are skipped rather than raising an error.
-                                        if (intFld != null && !((DtsFieldDef)intFld).Caption.Contains("Marca") && MqCenUtils.FieldExistsInRec(xmlRecordSet, tblExternalFieldName))
+                                        var fieldsToSave = projectAssets.FieldValuesToSave();
+
+                                        ////loop all the fields in the recordset and put them in the resultset in the same order.
+                                        foreach (VNDBUtils.VNDataRow fieldMapping in existingFieldMaps)
                                         {
-                                            string valFld = (MqCenUtils.URLDecode(MqCenUtils.IfNull(xmlRecordSet.Fields[tblExternalFieldName].Value)));
-                                            // Blank values are not saved, so an empty cell in the
-                                            // file never clears an existing asset value.
-                                            if (!string.IsNullOrWhiteSpace(valFld))
-                                                fieldsToSave.Add(intFld, valFld);
+                                            var tblExternalFieldName = fieldMapping.Get("tExternalFieldName");
+                                            var tblInternalFieldName = fieldMapping.Get("tInternalFieldName");
+                                            var tInternalTableName = fieldMapping.Get("tInternalTableName");
+                                            var nInternalDSID = fieldMapping.GetL("nInternalDSID");
+                                            var intFld = projectAssets.Fields.GetFirstField(tblInternalFieldName, tInternalTableName, nInternalDSID);
+                                            // Internal fields whose caption contains "Marca" are never
+                                            // filled from the file. External columns the recordset
+                                            // does not have are skipped rather than raising an error.
+                                            if (intFld != null && !((DtsFieldDef)intFld).Caption.Contains("Marca") && MqCenUtils.FieldExistsInRec(xmlRecordSet, tblExternalFieldName))
+                                            {
+                                                string valFld = (MqCenUtils.URLDecode(MqCenUtils.IfNull(xmlRecordSet.Fields[tblExternalFieldName].Value)));
+                                                // Blank values are not saved, so an empty cell in the
+                                                // file never clears an existing asset value.
+                                                if (!string.IsNullOrWhiteSpace(valFld))
+                                                    fieldsToSave.Add(intFld, valFld);
+                                            }
+                                        }
+
+                                        // find if there's already an asset for the external id, add/update accordingly.
+                                        string extID = MqUtilsNET.MqCenUtils.IfNull(xmlRecordSet.Fields[MqCenCore.Asset.DtsFields.ExternalID.Name].Value);
+
+                                        MqUtilsNET.MqEventLog.LogInformation("Checking asset id: " + extID);
+                                        var assetIC = projectAssets.Records.GetRecord(MqCenCore.Asset.DtsFields.ExternalID, extID);
+                                        // Records with no existing asset for their external ID are
+                                        // ignored. This path only updates assets and never creates
+                                        // them.
+                                        if (assetIC != null)
+                                        {
+                                            MqUtilsNET.MqEventLog.LogInformation("DtsRecord got for asset id: " + extID);
+                                            fieldsToSave.Add(MqCenCore.Asset.DtsFields.Source_Type, (int)MqCenCore.ConfigurationItem.SourceType.Import_Chrome_Service_42);
+                                            fieldsToSave.Add(MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Now);
+                                            fieldsToSave.Add(MqCenCore.Asset.DtsFields.Last_Imported_Time, DateTime.Now);
+                                            profiler.Start("Update of asset:" + extID);
+                                            assetIC.Update(fieldsToSave);
+                                            profiler.Stop();
+                                            MqUtilsNET.MqEventLog.LogInformation("DtsRecord updated for asset id: " + extID);
+                                            // Only updated assets are listed and counted, so the final
+                                            // total leaves out records that had no match.
+                                            assetIDs.Add(extID);
+                                            recCounter++;
                                         }
                                     }
-
-                                    // find if there's already an asset for the external id, add/update accordingly.
-                                    string extID = MqUtilsNET.MqCenUtils.IfNull(xmlRecordSet.Fields[MqCenCore.Asset.DtsFields.ExternalID.Name].Value);
-
-                                    MqUtilsNET.MqEventLog.LogInformation("Checking asset id: " + extID);
-                                    var assetIC = projectAssets.Records.GetRecord(MqCenCore.Asset.DtsFields.ExternalID, extID);
-                                    // Records with no existing asset for their external ID are
-                                    // ignored. This path only updates assets and never creates
-                                    // them.
-                                    if (assetIC != null)
-                                    {
-                                        MqUtilsNET.MqEventLog.LogInformation("DtsRecord got for asset id: " + extID);
-                                        fieldsToSave.Add(MqCenCore.Asset.DtsFields.Source_Type, (int)MqCenCore.ConfigurationItem.SourceType.Import_Chrome_Service_42);
-                                        fieldsToSave.Add(MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Now);
-                                        fieldsToSave.Add(MqCenCore.Asset.DtsFields.Last_Imported_Time, DateTime.Now);
-                                        profiler.Start("Update of asset:" + extID);
-                                        assetIC.Update(fieldsToSave);
-                                        profiler.Stop();
-                                        MqUtilsNET.MqEventLog.LogInformation("DtsRecord updated for asset id: " + extID);
-                                        // Only updated assets are listed and counted, so the final
-                                        // total leaves out records that had no match.
-                                        assetIDs.Add(extID);
-                                        recCounter++;
-                                    }
+                                    xmlRecordSet.MoveNext();
                                 }
-                                xmlRecordSet.MoveNext();
                             }
-                            xmlRecordSet.Close();
+                            finally
+                            {
+                                xmlRecordSet.Close();
+                            }
                             profiler.Stop();
                             var assignedassetIds = assetIDs.ToArray();
                             MqUtilsNET.MqEventLog.LogInformation("Updated " + assetIDs.Count + " assets with external ids:\n" + String.Join(", ", assignedassetIds));

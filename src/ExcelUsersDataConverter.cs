@@ -117,6 +117,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
         }
     }

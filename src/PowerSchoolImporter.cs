@@ -49,78 +49,81 @@ namespace RecordImporter
 		/// </summary>
 		public async Task TestPowerSchoolExtensions()
 		{
-			using HttpClient client = GetHttpClient();
-
-			_importRule.ImpRuleDefinition.InitializeImport();
-
-			// get the district info
-			PowerSchoolDistrictDetail district = null;
-			string strQuery = "ws/v1/district?";
-			MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery);
-			var response = await client.GetAsync(strQuery).ConfigureAwait(false);
-			if (response.IsSuccessStatusCode)
+			try
 			{
-				string districtString = await response.Content.ReadAsStringAsync();
-				MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict districtString=" + districtString);
-				PowerSchoolDistrictContainer districtContainer = JsonConvert.DeserializeObject<PowerSchoolDistrictContainer>(districtString);
-				if (districtContainer != null)
+				using HttpClient client = GetHttpClient();
+
+				_importRule.ImpRuleDefinition.InitializeImport();
+
+				// get the district info
+				PowerSchoolDistrictDetail district = null;
+				string strQuery = "ws/v1/district?";
+				MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict strQuery=" + strQuery);
+				var response = await client.GetAsync(strQuery).ConfigureAwait(false);
+				if (response.IsSuccessStatusCode)
 				{
-					district = districtContainer.district;
-
-					strQuery = "ws/v1/district/school?pagesize=5&page=1";
-					MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.Import strQuery=" + strQuery);
-					response = await client.GetAsync(strQuery).ConfigureAwait(false);
-					if (response.IsSuccessStatusCode)
+					string districtString = await response.Content.ReadAsStringAsync();
+					MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.GetDistrict districtString=" + districtString);
+					PowerSchoolDistrictContainer districtContainer = JsonConvert.DeserializeObject<PowerSchoolDistrictContainer>(districtString);
+					if (districtContainer != null)
 					{
-						string schoolsString = await response.Content.ReadAsStringAsync();
-						MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.Import schoolsString=" + schoolsString);
-						PowerSchoolSchoolContainer schoolsContainer = JsonConvert.DeserializeObject<PowerSchoolSchoolContainer>(schoolsString);
-						if (schoolsContainer != null)
+						district = districtContainer.district;
+
+						strQuery = "ws/v1/district/school?pagesize=5&page=1";
+						MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.Import strQuery=" + strQuery);
+						response = await client.GetAsync(strQuery).ConfigureAwait(false);
+						if (response.IsSuccessStatusCode)
 						{
-							if (schoolsContainer.schools.school == null)
+							string schoolsString = await response.Content.ReadAsStringAsync();
+							MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.Import schoolsString=" + schoolsString);
+							PowerSchoolSchoolContainer schoolsContainer = JsonConvert.DeserializeObject<PowerSchoolSchoolContainer>(schoolsString);
+							if (schoolsContainer != null)
 							{
-								MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.Import got no schools");
-							}
-							else
-							{
-								foreach (PowerSchoolSchoolDetail school in schoolsContainer.schools.school)
+								if (schoolsContainer.schools.school == null)
 								{
-									// now do the students
-									strQuery = "ws/v1/school/" + school.id + "/student?q=school_enrollment.enroll_status==A&pagesize=10&page=1&expansions=demographics,addresses,phones,school_enrollment,contact,contact_info,initial_enrollment,schedule_setup,fees,lunch";
-									MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents strQuery=" + strQuery);
-									response = await client.GetAsync(strQuery).ConfigureAwait(false);
-									if (response.IsSuccessStatusCode)
+									MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.Import got no schools");
+								}
+								else
+								{
+									foreach (PowerSchoolSchoolDetail school in schoolsContainer.schools.school)
 									{
-										string studentString = await response.Content.ReadAsStringAsync();
-										MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentString);
-										PowerSchoolStudentContainer studentContainer = JsonConvert.DeserializeObject<PowerSchoolStudentContainer>(studentString);
-										if (studentContainer != null)
+										// now do the students
+										strQuery = "ws/v1/school/" + school.id + "/student?q=school_enrollment.enroll_status==A&pagesize=10&page=1&expansions=demographics,addresses,phones,school_enrollment,contact,contact_info,initial_enrollment,schedule_setup,fees,lunch";
+										MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents strQuery=" + strQuery);
+										response = await client.GetAsync(strQuery).ConfigureAwait(false);
+										if (response.IsSuccessStatusCode)
 										{
-											List<PowerSchoolStudentDetail> students = studentContainer.students.student;
-											if (students == null)
-												MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents got no students");
-											else
+											string studentString = await response.Content.ReadAsStringAsync();
+											MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentString);
+											PowerSchoolStudentContainer studentContainer = JsonConvert.DeserializeObject<PowerSchoolStudentContainer>(studentString);
+											if (studentContainer != null)
 											{
-												MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents got " + students.Count + " students");
-												ImportToDataTableConverter objConverter = new ImportToDataTableConverter(null);
-												objConverter.ConvertPropertiesInLowerLevels = true;
-												DataTable dataTable = objConverter.Convert(students, _importRule.ImpRuleDefinition);
+												List<PowerSchoolStudentDetail> students = studentContainer.students.student;
+												if (students == null)
+													MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents got no students");
+												else
+												{
+													MqUtilsNET.MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents got " + students.Count + " students");
+													ImportToDataTableConverter objConverter = new ImportToDataTableConverter(null);
+													objConverter.ConvertPropertiesInLowerLevels = true;
+													DataTable dataTable = objConverter.Convert(students, _importRule.ImpRuleDefinition);
 
-												if (district != null)
-													_importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Organization, district.name);
-												_importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.nStudents).ToString());
+													if (district != null)
+														_importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Organization, district.name);
+													_importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.nStudents).ToString());
 
-												// add the mappings for the extensions
-												await AddExtensionData(dataTable, UserAccount.CategoryEnum.nStudents);
+													// add the mappings for the extensions
+													await AddExtensionData(dataTable, UserAccount.CategoryEnum.nStudents);
 
-												PowerSchoolDataConverter powerSchoolConverter = new PowerSchoolDataConverter();
-												powerSchoolConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, null);
+													PowerSchoolDataConverter powerSchoolConverter = new PowerSchoolDataConverter();
+													powerSchoolConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, null);
 
-												// The Users project is used only to look up captions
-												// for the log.
-												LogTestDetails(dataTable, _importRule.ImpRuleDefinition.MappedFields, _session.Projects.Get(VNProject.ProjTemplate.nUsers));  // grab Users project (temporarily)
+													// The Users project is used only to look up captions
+													// for the log.
+													LogTestDetails(dataTable, _importRule.ImpRuleDefinition.MappedFields, _session.Projects.Get(VNProject.ProjTemplate.nUsers));  // grab Users project (temporarily)
 
-												dataTable = null;
+													dataTable = null;
+												}
 											}
 										}
 									}
@@ -130,8 +133,10 @@ namespace RecordImporter
 					}
 				}
 			}
-
-			_session.CloseSession();
+			finally
+			{
+				_session.CloseSession();
+			}
 		}
 
 		// This method is mainly to use the PowerSchool API Selector Status and Error counts to verify that my import counts are the same.
